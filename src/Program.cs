@@ -239,7 +239,7 @@ class Program
             }
         }
 
-        private uint IndexToFrames(Index i)
+        private uint IndexToFrames(CueSharp.Index i)
         {
             // At 75 frames per second, 00:02:00 gives (0 * 60 + 2) * 75 + 0 = 150 frames.
             return (uint)((((i.Minutes * 60) + i.Seconds) * 75) + i.Frames);
@@ -529,7 +529,11 @@ class Program
             }
             else if ((args[i] == "--") || (args[i][0] != '-'))
             {
-                // No more to switches to find
+                // No more to switches to find; a "--" itself is stepped over
+                if (args[i] == "--")
+                {
+                    i++;
+                }
                 break;
             }
             else
