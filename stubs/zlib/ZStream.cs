@@ -9,7 +9,6 @@ namespace zlib
 {
     public class zlibConst
     {
-        public const int Z_OK = 0;
         public const int Z_STREAM_END = 1;
         public const int Z_FINISH = 4;
         public const int Z_BUF_ERROR = -5;
@@ -29,7 +28,7 @@ namespace zlib
         public int deflateInit(int level)
         {
             m_level = level;
-            return zlibConst.Z_OK;
+            return 0;
         }
 
         /// <summary>
@@ -61,7 +60,7 @@ namespace zlib
 
         public int deflateEnd()
         {
-            return zlibConst.Z_OK;
+            return 0;
         }
     }
 }
