@@ -203,7 +203,7 @@ class Program
                     }
 
                     WaveFormat fmt = new WaveFormat(r);
-                    if (fmt.fmtTag != 0x20746d66 && fmt.format != 1 && fmt.size != 16)
+                    if (fmt.fmtTag != 0x20746d66 || fmt.format != 1 || fmt.size != 16)
                     {
                         throw new FileNotFoundException("Invalid format header");
                     }
