@@ -216,13 +216,13 @@ class Program
                     uint datasize = r.ReadUInt32();
                     // This is the number of bytes in one 1/75 s CD frame. For 44100 Hz stereo
                     // 16-bit audio it is 44100 * 2 * 16 / 8 / 75 = 2352.
-                    uint desc = fmt.sampleRate * fmt.channels * fmt.bitsPerSample / 8 / 75;
+                    uint bytesPerFrame = fmt.sampleRate * fmt.channels * fmt.bitsPerSample / 8 / 75;
 
                     // Add a fudge factor to make sure we don't round down the bytes
-                    datasize += desc - 1;
-                    // Adding desc - 1 first makes the division round up. For example, 4705 data
-                    // bytes / 2352 gives 3 frames, not 2.
-                    uiFrames = datasize / desc;
+                    datasize += bytesPerFrame - 1;
+                    // Adding bytesPerFrame - 1 first makes the division round up. For example, 4705
+                    // data bytes / 2352 gives 3 frames, not 2.
+                    uiFrames = datasize / bytesPerFrame;
 
                     // Cleanup
                     r.Close();
