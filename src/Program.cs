@@ -407,7 +407,7 @@ class Program
             Console.WriteLine("Generating {0} file", pa.strOutputFile);
             using (StreamWriter sw = File.CreateText(pa.strOutputFile))
             {
-                // output the HVC lines
+                // output the HCD lines
                 string strOutputDir = Path.GetDirectoryName(pa.strOutputFile);
                 string strBase = Path.GetFileNameWithoutExtension(pa.strOutputFile);
 
@@ -469,11 +469,11 @@ class Program
                         ConvertIsoToBin(te.FilePath, Path.Combine(strOutputDir, strFilename), pa.iCompLevel);
                     }
 
-                    // Write the HVC file entry
-                    object[] hcv = new object[] { te.TrackNo, strTrackType, strFilename, te.Start, te.Frames };
+                    // Write the HCD file entry
+                    object[] hcdFields = new object[] { te.TrackNo, strTrackType, strFilename, te.Start, te.Frames };
                     // Start and frame counts are zero-padded to six digits, and each line ends in
                     // CRLF.
-                    sw.Write("track{0:d02},{1},{2},{3:d06},{4:d06}\r\n", hcv);
+                    sw.Write("track{0:d02},{1},{2},{3:d06},{4:d06}\r\n", hcdFields);
                 }
                 // Write the arcade card flag
                 sw.Write("arcade,1\r\n");
