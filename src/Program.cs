@@ -395,7 +395,7 @@ class Program
             List<TrackEntry> trackList = new List<TrackEntry>();
 
             // Find the track entries
-            Console.WriteLine("There are {0} tracks in this cue file.", cs.Tracks.Length.ToString());
+            Console.WriteLine("There are {0} tracks in this cue file.", cs.Tracks.Length);
             foreach (Track t in cs.Tracks)
             {
                 // Tracks must be built in cue order and only once per run, because each
@@ -516,11 +516,11 @@ class Program
                     }
                     catch (FormatException)
                     {
-                        throw new ParseArgsException(String.Format("Invalid argument to switch"));
+                        throw new ParseArgsException("Invalid argument to switch");
                     }
                     catch (OverflowException)
                     {
-                        throw new ParseArgsException(String.Format("Invalid argument to switch"));
+                        throw new ParseArgsException("Invalid argument to switch");
                     }
                     
                     // Step over the value
